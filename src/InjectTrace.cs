@@ -117,7 +117,7 @@ namespace MiroDex.Inject
             return fe == null ? 0 : (horizontal ? fe.ActualWidth : fe.ActualHeight);
         }
 
-        static IEnumerable<DependencyObject> Walk(DependencyObject root)
+        internal static IEnumerable<DependencyObject> Walk(DependencyObject root)
         {
             var seen = new HashSet<DependencyObject>();
             var stack = new Stack<DependencyObject>();

@@ -1,0 +1,7 @@
+namespace MiroDex.Inject
+{
+    internal static class TitanPipeNames
+    {
+        public static string ForProcess(int pid) => string.Format("MiroDex.TitanIpc.{0}", pid);
+    }
+}
