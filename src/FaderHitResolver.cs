@@ -59,7 +59,7 @@ namespace MiroDex.Inject
 
         public static bool IsReliableLocalHeight(double height) => height >= 100d;
 
-        static bool TryPointsInRoot(
+        internal static bool TryPointsInRoot(
             double width,
             double height,
             double level01,
@@ -161,7 +161,7 @@ namespace MiroDex.Inject
             }
         }
 
-        static double ElementSize(UIElement el, bool horizontal)
+        internal static double ElementSize(UIElement el, bool horizontal)
         {
             el.UpdateLayout();
             double rs = horizontal ? el.RenderSize.Width : el.RenderSize.Height;

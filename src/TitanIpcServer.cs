@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -76,9 +77,12 @@ namespace MiroDex.Inject
             try
             {
                 InjectTrace.Write("ipc", "request", ("line", line));
-                string command = line.Trim();
+                string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string command = parts.Length == 0 ? string.Empty : parts[0];
                 if (command == "status")
                     return Status();
+                if (command == "fader")
+                    return Fader(parts);
                 return "error unknown command: " + line;
             }
             catch (Exception ex)
@@ -96,6 +100,18 @@ namespace MiroDex.Inject
                 _attach.StackRegionFound ? "true" : "false",
                 _attach.StackRegionTypeName ?? "null",
                 _attach.TitanVersion ?? "unknown");
+        }
+
+        private static string Fader(string[] parts)
+        {
+            if (parts.Length < 3)
+                return "error usage: fader <pane> <level>";
+            if (!int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out int pane))
+                return "error bad pane: " + parts[1];
+            if (!double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double level) || double.IsNaN(level))
+                return "error bad level: " + parts[2];
+
+            return TitanFader.Set(pane, Compat.Clamp(level, 0d, 1d));
         }
 
         private void TryDisconnect()

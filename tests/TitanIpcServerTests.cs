@@ -61,6 +61,11 @@ namespace MiroDex.Inject.Tests
                 using (var client = new Client(pipeName))
                 {
                     Assert.Equal("error unknown command: jump 3", client.Ask("jump 3"));
+                    Assert.Equal("error usage: fader <pane> <level>", client.Ask("fader 0"));
+                    Assert.Equal("error bad pane: x", client.Ask("fader x 0.5"));
+                    Assert.Equal("error bad pane: -1", client.Ask("fader -1 0.5"));
+                    Assert.Equal("error bad level: 0,5", client.Ask("fader 0 0,5"));
+                    Assert.Equal("error bad level: NaN", client.Ask("fader 0 NaN"));
                     Assert.Equal($"ok pid={Pid} stack_region=false type=null titan=unknown", client.Ask("status"));
                 }
             }
