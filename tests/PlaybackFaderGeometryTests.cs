@@ -1,4 +1,3 @@
-using MiroDex.Inject;
 using Xunit;
 
 namespace MiroDex.Inject.Tests
