@@ -203,12 +203,12 @@ namespace MiroDex.Inject
             public OperationScope(string name, (string Key, object Value)[] fields)
             {
                 _name = name;
-                Write("fader", "begin", fields.Prepend(("op", (object)name)).ToArray());
+                Write("fader", "begin", fields.Prepend(("op", name)).ToArray());
             }
 
             public void Try(string path, params (string Key, object Value)[] fields)
             {
-                Write("fader", "try", fields.Prepend(("path", (object)path)).ToArray());
+                Write("fader", "try", fields.Prepend(("path", path)).ToArray());
             }
 
             public void Skip(string path, string reason)
@@ -222,9 +222,9 @@ namespace MiroDex.Inject
                     return;
                 _closed = true;
                 Write("fader", "ok", fields
-                    .Prepend(("elapsed_ms", (object)_watch.ElapsedMs))
-                    .Prepend(("path", (object)path))
-                    .Prepend(("op", (object)_name))
+                    .Prepend(("elapsed_ms", _watch.ElapsedMs))
+                    .Prepend(("path", path))
+                    .Prepend(("op", _name))
                     .ToArray());
             }
 
@@ -234,9 +234,9 @@ namespace MiroDex.Inject
                     return;
                 _closed = true;
                 Write("fader", "fail", fields
-                    .Prepend(("elapsed_ms", (object)_watch.ElapsedMs))
-                    .Prepend(("reason", (object)reason))
-                    .Prepend(("op", (object)_name))
+                    .Prepend(("elapsed_ms", _watch.ElapsedMs))
+                    .Prepend(("reason", reason))
+                    .Prepend(("op", _name))
                     .ToArray());
             }
 
