@@ -78,8 +78,7 @@ namespace MiroDex.Inject
                 if (!PlaybackFaderGeometry.IsInFaderBand(py, height))
                     continue;
 
-                const double startRatio = 0.9839d;
-                double sy = height * startRatio;
+                double sy = height * PlaybackFaderGeometry.BottomRatio;
                 targetLocal = new Point(px, py);
                 startLocal = new Point(px, sy);
                 return true;

@@ -3,7 +3,7 @@ namespace MiroDex.Inject
     /// <summary>Vertical fader band of a playback pane, as ratios of an element's size.</summary>
     internal static class PlaybackFaderGeometry
     {
-        const double BottomRatio = 0.9839d;
+        public const double BottomRatio = 0.9839d;
         const double TopRatio = 1d - BottomRatio;
 
         public static readonly double[] PaneXTry = { 0.5d, 0.4d, 0.6d };
