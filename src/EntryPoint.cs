@@ -187,8 +187,6 @@ namespace MiroDex.Inject
             }
         }
 
-        private static int CurrentProcessId => Compat.ProcessId;
-
         private static void TryWriteBootstrapError(Exception ex)
         {
             try
@@ -226,8 +224,8 @@ namespace MiroDex.Inject
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
                 if (!ready.Wait(TimeSpan.FromSeconds(15)))
-                    return new TitanAttachResult(CurrentProcessId, false, null, null);
-                return result ?? new TitanAttachResult(CurrentProcessId, false, null, null);
+                    return new TitanAttachResult(Compat.ProcessId, false, null, null);
+                return result ?? new TitanAttachResult(Compat.ProcessId, false, null, null);
             }
         }
     }
