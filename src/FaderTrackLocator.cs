@@ -61,9 +61,9 @@ namespace MiroDex.Inject
                 if (rect == null)
                     continue;
 
-                double top = rect.Value.Item2;
-                double width = rect.Value.Item3;
-                double height = rect.Value.Item4;
+                double top = rect.Value.Y;
+                double width = rect.Value.Width;
+                double height = rect.Value.Height;
                 double centerY = top + height / 2.0;
                 if (!PlaybackFaderGeometry.IsInFaderBand(centerY, paneH))
                     continue;
@@ -95,7 +95,7 @@ namespace MiroDex.Inject
             return score;
         }
 
-        static (double, double, double, double)? BoundsInPane(UIElement pane, UIElement child)
+        static (double X, double Y, double Width, double Height)? BoundsInPane(UIElement pane, UIElement child)
         {
             try
             {
